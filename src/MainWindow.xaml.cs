@@ -1130,7 +1130,7 @@ namespace BraneRen
 					{
 						foreach (FileSystemObject targetFileSystemObject in listBox_Targets_ItemsSource)
 						{
-							if (obj.Equals(targetFileSystemObject.FullPath) == false)
+							if (obj.FullPath.Equals(targetFileSystemObject.FullPath) == false)
 							{
 								string filename1 = Path.GetFileName(obj.FullPath);
 								string filename2 = Path.GetFileName(targetFileSystemObject.FullPath);
