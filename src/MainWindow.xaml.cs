@@ -360,7 +360,7 @@ namespace BraneRen
 					}
 				}
 
-				using (StreamWriter sw = File.AppendText(file))
+				using (StreamWriter sw = File.CreateText(file))
 				{
 					foreach (FileSystemObject obj in listBox_Results_ItemSource)
 					{
@@ -386,7 +386,7 @@ namespace BraneRen
 					}
 				}
 
-				using (StreamWriter sw = File.AppendText(file))
+				using (StreamWriter sw = File.CreateText(file))
 				{
 					foreach (FileSystemObject obj in listBox_Results_ItemSource)
 					{
@@ -426,7 +426,14 @@ namespace BraneRen
 				}
 
 				Byte[] bin = excel.GetAsByteArray();
-				File.WriteAllBytes(file, bin);
+				try
+				{
+					File.WriteAllBytes(file, bin);
+				}
+				catch (Exception ex)
+				{
+					MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK);
+				}
 			}
 		}
 
@@ -758,10 +765,22 @@ namespace BraneRen
 			{
 				foreach (string path in filesToModify)
 				{
-					File.Delete(path);
+					File.Move(path, path + ".bak");
 				}
 
 				File32.CreateHardLinks(filesToModify, dlg.filename);
+
+				foreach (string path in filesToModify)
+				{
+					if (File.Exists(path))
+						File.Delete(path + ".bak");
+					else
+						File.Move(path + ".bak", path);
+				}
+			}
+			else
+			{
+				return;
 			}
 
 			List<FileSystemObject> objectList = new List<FileSystemObject>();
@@ -816,11 +835,23 @@ namespace BraneRen
 			{
 				foreach (string path in filesToModify)
 				{
-					File.Delete(path);
+					File.Move(path, path + ".bak");
 				}
 
 
 				File32.CreateSymLinks(filesToModify, dlg.filename);
+
+				foreach (string path in filesToModify)
+				{
+					if (File.Exists(path))
+						File.Delete(path + ".bak");
+					else
+						File.Move(path + ".bak", path);
+				}
+			}
+			else
+			{
+				return;
 			}
 
 			List<FileSystemObject> objectList = new List<FileSystemObject>();
@@ -1108,6 +1139,9 @@ namespace BraneRen
 
 			buildFileList(worker, e);
 
+			//Take the targets once on the UI thread, where they can be added or removed during the scan.
+			FileSystemObject[] targets = Dispatcher.Invoke(() => listBox_Targets_ItemsSource.ToArray());
+
 			int fileCount = 0; // Which file we are on.  Used for reporting progress and assigning the id.
 
 			foreach (FileSystemObject obj in fileList)
@@ -1126,9 +1160,9 @@ namespace BraneRen
 
 				if (scanByContents == false) //scan against filename.
 				{
-					if (listBox_Targets_ItemsSource.Count > 0) //if compare targets list is not empty.
+					if (targets.Length > 0) //if compare targets list is not empty.
 					{
-						foreach (FileSystemObject targetFileSystemObject in listBox_Targets_ItemsSource)
+						foreach (FileSystemObject targetFileSystemObject in targets)
 						{
 							if (obj.FullPath.Equals(targetFileSystemObject.FullPath) == false)
 							{
@@ -1204,9 +1238,9 @@ namespace BraneRen
 
 						if (buffer.Length > 0)
 						{
-							if (listBox_Targets_ItemsSource.Count > 0)
+							if (targets.Length > 0)
 							{
-								foreach (FileSystemObject targetFileSystemObject in listBox_Targets_ItemsSource)
+								foreach (FileSystemObject targetFileSystemObject in targets)
 								{
 									if (obj.FullPath.Equals(targetFileSystemObject.FullPath) == false)
 									{
@@ -1316,7 +1350,7 @@ namespace BraneRen
 
 		private void buildFileList(BackgroundWorker worker, DoWorkEventArgs e)
 		{
-			foreach (FileSystemObject obj in listBox_Locations_ItemsSource)
+			foreach (FileSystemObject obj in Dispatcher.Invoke(() => listBox_Locations_ItemsSource.ToArray()))
 			{
 				if (worker.CancellationPending)
 				{
