@@ -39,7 +39,7 @@ namespace BraneRen
 
 		private System.Collections.ObjectModel.ObservableCollection<FileSystemObject> listBox_Locations_ItemsSource;
 		private System.Collections.ObjectModel.ObservableCollection<FileSystemObject> listBox_Targets_ItemsSource;
-		private System.Collections.ObjectModel.ObservableCollection<FileSystemObject> listBox_Results_ItemSource;
+		private System.Collections.ObjectModel.ObservableCollection<FileSystemObject> listBox_Results_ItemsSource;
 
 		private FileStatusDialog statusDialog;
 
@@ -118,8 +118,8 @@ namespace BraneRen
 			listBox_Targets_ItemsSource = new System.Collections.ObjectModel.ObservableCollection<FileSystemObject>();
 			listBox_Targets.ItemsSource = listBox_Targets_ItemsSource;
 
-			listBox_Results_ItemSource = new System.Collections.ObjectModel.ObservableCollection<FileSystemObject>();
-			listBox_Results.ItemsSource = listBox_Results_ItemSource;
+			listBox_Results_ItemsSource = new System.Collections.ObjectModel.ObservableCollection<FileSystemObject>();
+			listBox_Results.ItemsSource = listBox_Results_ItemsSource;
 
 			//initialize.
 			tabControl_Main.SelectedIndex = 0;
@@ -362,7 +362,7 @@ namespace BraneRen
 
 				using (StreamWriter sw = File.CreateText(file))
 				{
-					foreach (FileSystemObject obj in listBox_Results_ItemSource)
+					foreach (FileSystemObject obj in listBox_Results_ItemsSource)
 					{
 						string text = "Group " + obj.Id.ToString() + ":    " + obj.FullPath;
 						sw.WriteLine(text);
@@ -388,7 +388,7 @@ namespace BraneRen
 
 				using (StreamWriter sw = File.CreateText(file))
 				{
-					foreach (FileSystemObject obj in listBox_Results_ItemSource)
+					foreach (FileSystemObject obj in listBox_Results_ItemsSource)
 					{
 						string text = obj.Id.ToString() + "," + obj.FullPath;
 						sw.WriteLine(text);
@@ -417,9 +417,9 @@ namespace BraneRen
 				workSheet.Cells[1, 1].Value = "Group";
 				workSheet.Cells[1, 2].Value = "File name";
 
-				for (int i = 0; i < listBox_Results_ItemSource.Count; i++)
+				for (int i = 0; i < listBox_Results_ItemsSource.Count; i++)
 				{
-					FileSystemObject obj = listBox_Results_ItemSource[i];
+					FileSystemObject obj = listBox_Results_ItemsSource[i];
 
 					workSheet.Cells[i + 2, 1].Value = obj.Id;
 					workSheet.Cells[i + 2, 2].Value = obj.FullPath;
@@ -450,7 +450,7 @@ namespace BraneRen
 				FlowDocument doc = new FlowDocument();
 				doc.ColumnWidth = 999999;
 				doc.PagePadding = new Thickness(96);
-				foreach (FileSystemObject obj in listBox_Results_ItemSource)
+				foreach (FileSystemObject obj in listBox_Results_ItemsSource)
 				{
 					string text = obj.Id.ToString() + ": " + obj.FullPath;
 
@@ -524,7 +524,7 @@ namespace BraneRen
 				statusDialog.Closing += new System.ComponentModel.CancelEventHandler(FileStatusDialog_Closing);
 				statusDialog.Show();
 
-				listBox_Results_ItemSource.Clear();
+				listBox_Results_ItemsSource.Clear();
 
 				backgroundWorker.RunWorkerAsync();
 
@@ -692,7 +692,7 @@ namespace BraneRen
 				try
 				{
 					File.Delete(obj.FullPath);
-					listBox_Results_ItemSource.Remove(obj);
+					listBox_Results_ItemsSource.Remove(obj);
 				}
 				catch (Exception ex)
 				{
@@ -751,7 +751,7 @@ namespace BraneRen
 			}
 			LinkDialog dlg = new LinkDialog();
 
-			foreach (FileSystemObject obj in listBox_Results_ItemSource)
+			foreach (FileSystemObject obj in listBox_Results_ItemsSource)
 			{
 				if (listBox_Results.SelectedItems.Contains(obj) == false)
 				{
@@ -794,7 +794,7 @@ namespace BraneRen
 
 			foreach (FileSystemObject obj in objectList)
 			{
-				listBox_Results_ItemSource.Remove(obj);
+				listBox_Results_ItemsSource.Remove(obj);
 			}
 		}
 
@@ -822,7 +822,7 @@ namespace BraneRen
 			}
 			LinkDialog dlg = new LinkDialog();
 
-			foreach (FileSystemObject obj in listBox_Results_ItemSource)
+			foreach (FileSystemObject obj in listBox_Results_ItemsSource)
 			{
 				if (listBox_Results.SelectedItems.Contains(obj) == false)
 				{
@@ -865,7 +865,7 @@ namespace BraneRen
 
 			foreach (FileSystemObject obj in objectList)
 			{
-				listBox_Results_ItemSource.Remove(obj);
+				listBox_Results_ItemsSource.Remove(obj);
 			}
 		}
 		#endregion
@@ -1420,7 +1420,7 @@ namespace BraneRen
 				bool result = false;
 				FileSystemObject obj = e.UserState as FileSystemObject;
 
-				foreach (FileSystemObject listObj in listBox_Results_ItemSource)
+				foreach (FileSystemObject listObj in listBox_Results_ItemsSource)
 				{
 					if (listObj.FullPath.Equals(obj.FullPath))
 					{
@@ -1439,9 +1439,9 @@ namespace BraneRen
 					}
 
 					// Set the row color
-					if (listBox_Results_ItemSource.Count > 0)
+					if (listBox_Results_ItemsSource.Count > 0)
 					{
-						FileSystemObject lastobj = listBox_Results_ItemSource.Last();
+						FileSystemObject lastobj = listBox_Results_ItemsSource.Last();
 						if (lastobj.Id == obj.Id)
 						{
 							obj.RowColor = lastobj.RowColor;
@@ -1452,7 +1452,7 @@ namespace BraneRen
 						}
 					}
 
-					listBox_Results_ItemSource.Add(obj);
+					listBox_Results_ItemsSource.Add(obj);
 				}
 			}
 			else
