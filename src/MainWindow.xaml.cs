@@ -1371,27 +1371,24 @@ namespace BraneRen
 
 			try
 			{
-				IEnumerable<string> subDirs;
+				IEnumerable<string> entries;
 
-				subDirs = Directory.EnumerateDirectories(path);
+				entries = Directory.EnumerateDirectories(path);
 
-				foreach (string subSubDir in subDirs)
+				foreach (string subDir in entries)
 				{
 					//Don't recurse if the subdir is a symlink or a junction.
-					if (File.GetAttributes(subSubDir).HasFlag(FileAttributes.ReparsePoint) == false)
+					if (File.GetAttributes(subDir).HasFlag(FileAttributes.ReparsePoint) == false)
 					{
-						getFileListing(subSubDir, worker, e);
+						getFileListing(subDir, worker, e);
 					}
 				}
 
-				subDirs = Directory.EnumerateFiles(path);
+				entries = Directory.EnumerateFiles(path);
 
-				FileSystemObject listObj = null;
-
-				foreach (string subDir in subDirs)
+				foreach (string file in entries)
 				{
-					listObj = new FileSystemObject(subDir, null);
-					fileList.Add(listObj);
+					fileList.Add(new FileSystemObject(file, null));
 
 					if ((fileList.Count % 100) == 0)
 					{
