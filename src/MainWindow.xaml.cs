@@ -338,7 +338,7 @@ namespace BraneRen
 				{
 					writeCsvResultsToFile(sfd.FileName);
 				}
-				else if (sfd.FilterIndex == 3) //save to xsl file.
+				else if (sfd.FilterIndex == 3) //save to xlsx file.
 				{
 					writeExcelResultsToFile(sfd.FileName);
 				}
