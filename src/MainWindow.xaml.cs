@@ -1310,7 +1310,7 @@ namespace BraneRen
 				byte[] buffer2 = new byte[fs.Length];
 
 				//No need to read the file if the file sizes don't match.
-				if (((buffer.Length) != buffer2.Length) || (buffer2.Length == 0))
+				if (buffer.Length != buffer2.Length || buffer2.Length == 0)
 				{
 					fs.Close();
 					return false;
