@@ -353,13 +353,6 @@ namespace BraneRen
 		{
 			try
 			{
-				if (File.Exists(file) == false)
-				{
-					using (StreamWriter sw = File.CreateText(file))
-					{
-					}
-				}
-
 				using (StreamWriter sw = File.CreateText(file))
 				{
 					foreach (FileSystemObject obj in listBox_Results_ItemsSource)
@@ -379,13 +372,6 @@ namespace BraneRen
 		{
 			try
 			{
-				if (File.Exists(file) == false)
-				{
-					using (StreamWriter sw = File.CreateText(file))
-					{
-					}
-				}
-
 				using (StreamWriter sw = File.CreateText(file))
 				{
 					foreach (FileSystemObject obj in listBox_Results_ItemsSource)
